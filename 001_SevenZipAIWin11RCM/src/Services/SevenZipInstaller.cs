@@ -141,3 +141,28 @@ public sealed record SevenZipInstallation(string Directory, string Version, stri
     public string SevenZipFileManagerPath => Path.Combine(Directory, "7zFM.exe");
     public string Summary => string.IsNullOrEmpty(Version) ? Directory : $"{Directory}（7-Zip {Version}）";
 }
+
+/// <summary>安装结果。</summary>
+/// <param name="Directory">安装成功时的 7-Zip 目录。</param>
+public sealed record SevenZipInstallResult(bool Success, string Message, string? Directory);
+
+/// <summary>下载进度。</summary>
+/// <param name="Received">已下载字节数。</param>
+/// <param name="Total">总字节数（未知时为 0）。</param>
+/// <param name="BytesPerSecond">平均速度（未知时为 0）。</param>
+public sealed record DownloadProgress(long Received, long Total, double BytesPerSecond)
+{
+    /// <summary>0–100 的百分比，供进度条使用。</summary>
+    public double Percent => Total > 0 ? Math.Clamp(Received * 100d / Total, 0, 100) : 0;
+
+    public string DetailText
+    {
+        get
+        {
+            var text = Total > 0
+                ? $"{SevenZipAsset.FormatSize(Received)} / {SevenZipAsset.FormatSize(Total)}"
+                : SevenZipAsset.FormatSize(Received);
+            return BytesPerSecond > 0 ? $"{text} · {SevenZipAsset.FormatSize((long)BytesPerSecond)}/s" : text;
+        }
+    }
+}

@@ -72,3 +72,27 @@ public sealed record SevenZipRelease(string Version, DateTimeOffset? PublishedAt
 
     private static readonly Regex AssetNamePattern = new(@"^7z\d+(-x64|-arm64|-arm)?\.exe$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 }
+
+/// <summary>可比较的 7-Zip 版本号（主版本.次版本），如 7zFM.exe 的 "24.08" 或发布标签 "25.01"。</summary>
+public readonly record struct SevenZipVersion(int Major, int Minor) : IComparable<SevenZipVersion>
+{
+    /// <summary>解析文本中的第一个「数字.数字」；无法解析时返回 null。</summary>
+    public static SevenZipVersion? TryParse(string? text)
+    {
+        var match = VersionPattern.Match(text ?? string.Empty);
+        return match.Success
+               && int.TryParse(match.Groups[1].Value, out var major)
+               && int.TryParse(match.Groups[2].Value, out var minor)
+            ? new SevenZipVersion(major, minor)
+            : null;
+    }
+
+    public int CompareTo(SevenZipVersion other) =>
+        Major != other.Major ? Major.CompareTo(other.Major) : Minor.CompareTo(other.Minor);
+
+    public static bool operator >=(SevenZipVersion left, SevenZipVersion right) => left.CompareTo(right) >= 0;
+
+    public static bool operator <=(SevenZipVersion left, SevenZipVersion right) => left.CompareTo(right) <= 0;
+
+    private static readonly Regex VersionPattern = new(@"(\d+)\.(\d+)", RegexOptions.Compiled);
+}
