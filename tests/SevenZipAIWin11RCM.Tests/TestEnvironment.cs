@@ -9,13 +9,12 @@ namespace SevenZipAIWin11RCM.Tests;
 
 internal static class TestEnvironment
 {
-    /// <summary>Points %LocalAppData% (XDG_DATA_HOME off Windows) at a scratch folder.</summary>
+    /// <summary>Points the data directory (LocalApplicationData is XDG_DATA_HOME off Windows) at a scratch folder.</summary>
     [ModuleInitializer]
     internal static void Initialize()
     {
         var data = Directory.CreateTempSubdirectory("7zrcm-data-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", data);
     }
 
     /// <summary>A folder with the two files that make a 7-Zip installation.</summary>
