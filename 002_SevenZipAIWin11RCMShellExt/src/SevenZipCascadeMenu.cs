@@ -26,7 +26,6 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     private IntPtr _dataObject;
     private IntPtr _hKeyProgId;
     private object? _inner;
-    private IntPtr _subMenu = IntPtr.Zero;
 
     public SevenZipCascadeMenu()
     {
@@ -42,6 +41,15 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     private static extern bool RemoveMenu(IntPtr hMenu, uint uPosition, uint uFlags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool InsertMenu(IntPtr hMenu, uint uPosition, uint uFlags, nint uIDNewItem, string lpNewItem);
+    [DllImport("shell32.dll")]
+    private static extern IntPtr ILClone(IntPtr pidl);
+    [DllImport("shell32.dll")]
+    private static extern void ILFree(IntPtr pidl);
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+    private static extern int RegOpenKeyEx(IntPtr hKey, string? lpSubKey, int ulOptions, int samDesired, out IntPtr phkResult);
+    [DllImport("advapi32.dll")]
+    private static extern int RegCloseKey(IntPtr hKey);
+    private const int KeyRead = 0x20019;
     private const uint MfByPosition = 0x00000400;
     private const uint MfPopup = 0x00000010;
     private const uint MfString = 0x00000000;
@@ -49,8 +57,10 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
 
     public int Initialize(nint pidlFolder, nint pDataObj, nint hKeyProgID)
     {
-        _pidlFolder = pidlFolder;
-        _hKeyProgId = hKeyProgID;
+        // The host frees its folder ID list and closes its key once this call returns, so the
+        // inner, which is initialized later, gets our own copies; the finalizer frees them.
+        _pidlFolder = pidlFolder != nint.Zero ? ILClone(pidlFolder) : nint.Zero;
+        _hKeyProgId = hKeyProgID != nint.Zero && RegOpenKeyEx(hKeyProgID, null, 0, KeyRead, out var key) == 0 ? key : nint.Zero;
 
         if (pDataObj != nint.Zero)
         {
@@ -132,7 +142,7 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
             return ShellInterop.S_OK;
         }
 
-        _subMenu = newMenu;
+        // Once attached, the submenu belongs to the host menu, which destroys it with itself.
         return (int)count;
     }
 
@@ -253,14 +263,14 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     }
 
     /// <summary>
-    /// Releases the reference taken in Initialize.
+    /// Releases the reference and frees the copies taken in Initialize.
     /// </summary>
     ~SevenZipCascadeMenu()
     {
-        if (_subMenu != IntPtr.Zero)
+        ILFree(_pidlFolder);
+        if (_hKeyProgId != IntPtr.Zero)
         {
-            DestroyMenu(_subMenu);
-            _subMenu = IntPtr.Zero;
+            RegCloseKey(_hKeyProgId);
         }
 
         if (_dataObject != IntPtr.Zero)
