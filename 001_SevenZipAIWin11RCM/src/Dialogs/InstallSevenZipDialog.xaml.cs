@@ -232,7 +232,7 @@ public sealed partial class InstallSevenZipDialog : ContentDialog
     private void PrepareDirectoryStep()
     {
         InstallBar.IsOpen = false;
-        if (!string.IsNullOrEmpty(UpdateTargetDirectory))
+        if (IsUpdate)
         {
             // 现有安装目录，更新安装
             _targetDirectory = UpdateTargetDirectory!;

@@ -239,9 +239,12 @@ public static class LegacyMenuService
         {
             using var parent = Registry.CurrentUser.OpenSubKey(parentPath, true);
             // A missing parent or child key is a no-op, so repeated uninstalls do not fail.
-            if (parent?.OpenSubKey(keyName) is null)
+            using (var child = parent?.OpenSubKey(keyName))
             {
-                return;
+                if (parent is null || child is null)
+                {
+                    return;
+                }
             }
 
             parent.DeleteSubKeyTree(keyName, false);

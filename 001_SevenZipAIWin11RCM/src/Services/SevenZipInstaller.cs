@@ -43,26 +43,35 @@ public static class SevenZipInstaller
         response.EnsureSuccessStatusCode();
 
         long total = response.Content.Headers.ContentLength ?? asset.Size;
-        await using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
-        await using (FileStream destination = new(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+        try
         {
-            byte[] buffer = new byte[81920];
-            long received = 0;
-            Stopwatch stopwatch = Stopwatch.StartNew();
-            double lastReportSeconds = -1;
-            int read;
-            while ((read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
+            await using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+            await using (FileStream destination = new(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
             {
-                await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
-                received += read;
-                double elapsed = stopwatch.Elapsed.TotalSeconds;
-                if (elapsed - lastReportSeconds >= 0.15 || (total > 0 && received >= total))
+                byte[] buffer = new byte[81920];
+                long received = 0;
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                double lastReportSeconds = -1;
+                int read;
+                while ((read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
                 {
-                    lastReportSeconds = elapsed;
-                    progress?.Report(new DownloadProgress(received, total, elapsed > 0 ? received / elapsed : 0));
+                    await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                    received += read;
+                    double elapsed = stopwatch.Elapsed.TotalSeconds;
+                    if (elapsed - lastReportSeconds >= 0.15 || (total > 0 && received >= total))
+                    {
+                        lastReportSeconds = elapsed;
+                        progress?.Report(new DownloadProgress(received, total, elapsed > 0 ? received / elapsed : 0));
+                    }
                 }
+                progress?.Report(new DownloadProgress(received, total > 0 ? total : received, 0));
             }
-            progress?.Report(new DownloadProgress(received, total > 0 ? total : received, 0));
+        }
+        catch
+        {
+            // 取消或读取中断时删除未下完的临时文件
+            File.Delete(temporaryPath);
+            throw;
         }
 
         if (File.Exists(targetPath)) File.Delete(targetPath);
@@ -106,7 +115,10 @@ public static class SevenZipInstaller
             // 安装程序若卡死，WaitForExit 会无限等；设一个宽裕的超时保护
             Task exitTask = process.WaitForExitAsync(cancellationToken);
             Task timeoutTask = Task.Delay(InstallTimeout, cancellationToken);
-            if (await Task.WhenAny(exitTask, timeoutTask).ConfigureAwait(false) != exitTask)
+            Task finished = await Task.WhenAny(exitTask, timeoutTask).ConfigureAwait(false);
+            // 取消时两个任务都会结束，先按取消处理，不报告为超时
+            cancellationToken.ThrowIfCancellationRequested();
+            if (finished != exitTask)
                 return new SevenZipInstallResult(false, $"安装超时（超过 {(int)InstallTimeout.TotalMinutes} 分钟），请手动确认安装状态。", null);
         }
 
