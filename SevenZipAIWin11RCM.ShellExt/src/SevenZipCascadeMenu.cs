@@ -25,7 +25,7 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     private IntPtr _pidlFolder;
     private IntPtr _dataObject;
     private IntPtr _hKeyProgId;
-    private object? _inner;
+    private IContextMenu? _inner;
 
     public SevenZipCascadeMenu()
     {
@@ -150,22 +150,20 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     {
         // _inner is set only when QueryContextMenu created it; before that there is nothing to
         // run.
-        var inner = _inner as IContextMenu;
-        if (inner is null)
+        if (_inner is null)
         {
             return ShellInterop.E_FAIL;
         }
-        return inner.InvokeCommand(pici);
+        return _inner.InvokeCommand(pici);
     }
 
     public int GetCommandString(int idCmd, uint uType, nint pReserved, nint pszName, int cchMax)
     {
-        var inner = _inner as IContextMenu;
-        if (inner is null)
+        if (_inner is null)
         {
             return ShellInterop.E_NOTIMPL;
         }
-        return inner.GetCommandString(idCmd, uType, pReserved, pszName, cchMax);
+        return _inner.GetCommandString(idCmd, uType, pReserved, pszName, cchMax);
     }
 
     /// <summary>
@@ -174,9 +172,9 @@ public sealed class SevenZipCascadeMenu : IShellExtInit, IContextMenu
     /// </summary>
     private IContextMenu? TryCreateInner()
     {
-        if (_inner is IContextMenu existing)
+        if (_inner is not null)
         {
-            return existing;
+            return _inner;
         }
         try
         {

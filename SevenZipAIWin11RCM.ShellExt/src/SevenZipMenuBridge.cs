@@ -98,8 +98,6 @@ internal static class SevenZipMenuBridge
         return nodes;
     }
 
-    private const int MfByPosition = 0x00000400;
-
     [DllImport("shell32.dll", EntryPoint = "SHParseDisplayName", CharSet = CharSet.Unicode)]
     private static extern int SHParseDisplayName(string name, nint bindCtx, out nint pidl, uint sfgaoIn, out uint sfgaoOut);
 
@@ -205,8 +203,7 @@ internal static class SevenZipMenuBridge
 
             // The data object must exist before Initialize, and the menu must exist before
             // QueryContextMenu.
-            var clsid = SevenZipHandlerClsid;
-            var type = Type.GetTypeFromCLSID(clsid);
+            var type = Type.GetTypeFromCLSID(SevenZipHandlerClsid);
             if (type is null) { session.Dispose(); return null; }
             var extObject = Activator.CreateInstance(type);
             var init = extObject as IShellExtInit;

@@ -8,12 +8,12 @@ namespace SevenZipAIWin11RCM.ShellExt;
 ///   SevenZipMenuItem   仅进程内 COM 类：完整的 7-Zip 子菜单条目
 /// </summary>
 [ComVisible(true)]
-[Guid("6F3A1B30-7C4D-4E71-9A55-0D1B2C3E4F10")]
+[Guid(RootClassId)]
 [ClassInterface(ClassInterfaceType.None)]
 public sealed class SevenZipMenuRoot : IExplorerCommand
 {
     /// <summary>
-    /// Matches the Guid attribute on this class.
+    /// The class's CLSID, as the sparse package manifest names it.
     /// </summary>
     public const string RootClassId = "6F3A1B30-7C4D-4E71-9A55-0D1B2C3E4F10";
 
@@ -35,7 +35,7 @@ public sealed class SevenZipMenuRoot : IExplorerCommand
         catch (Exception) { }
         // The title is always returned, even when reading the selection fails.
         ppszName = Marshal.StringToCoTaskMemUni("7-Zip");
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int GetIcon(IShellItemArray? psiItemArray, out nint ppszIcon)
     {
@@ -43,21 +43,21 @@ public sealed class SevenZipMenuRoot : IExplorerCommand
         if (directory is null)
         {
             ppszIcon = nint.Zero;
-            // E_FAIL: no icon when 7-Zip cannot be found.
-            return unchecked((int)0x80004005);
+            // No icon when 7-Zip cannot be found.
+            return ShellInterop.E_FAIL;
         }
         ppszIcon = Marshal.StringToCoTaskMemUni(Path.Combine(directory, "7zFM.exe"));
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int GetToolTip(IShellItemArray? psiItemArray, out nint ppszInfotip)
     {
         ppszInfotip = nint.Zero;
-        return unchecked((int)0x80004001);
+        return ShellInterop.E_NOTIMPL;
     }
     public int GetCanonicalName(out Guid pguidCommandName)
     {
         pguidCommandName = Guid.Empty;
-        return 0;
+        return ShellInterop.S_OK;
     }
     /// <summary>
     /// Rebuilds the menu on every query. The entry is hidden when 7-Zip offers no items.
@@ -68,23 +68,23 @@ public sealed class SevenZipMenuRoot : IExplorerCommand
         {
             _paths = ShellPaths.Read(psiItemArray);
             _nodes = SevenZipMenuBridge.ReadMenu(_paths);
-            pCmdState = _nodes.Count == 0 ? 2 : 0; // ECS_HIDDEN : ECS_ENABLED
+            pCmdState = _nodes.Count == 0 ? ShellInterop.EcsHidden : ShellInterop.EcsEnabled;
         }
         catch (Exception ex)
         {
             System.Diagnostics.Trace.WriteLine("7zAIWin11RCM: GetState 失败 - " + ex);
-            pCmdState = 2; // 出错时隐藏，不影响其它菜单项
+            pCmdState = ShellInterop.EcsHidden; // 出错时隐藏，不影响其它菜单项
         }
-        return 0;
+        return ShellInterop.S_OK;
     }
     /// <summary>
     /// The root only opens the submenu and runs nothing itself.
     /// </summary>
-    public int Invoke(IShellItemArray? psiItemArray, nint pbc) => unchecked((int)0x80004005);
+    public int Invoke(IShellItemArray? psiItemArray, nint pbc) => ShellInterop.E_FAIL;
     public int GetFlags(out int pFlags)
     {
-        pFlags = 1; // ECF_HASSUBCOMMANDS
-        return 0;
+        pFlags = ShellInterop.EcfHasSubCommands;
+        return ShellInterop.S_OK;
     }
     public int EnumSubCommands(out nint ppEnum)
     {
@@ -92,7 +92,7 @@ public sealed class SevenZipMenuRoot : IExplorerCommand
         if (_nodes.Count == 0 && _paths.Length > 0)
             _nodes = SevenZipMenuBridge.ReadMenu(_paths);
         ppEnum = MenuEnumerator.Create(_nodes, _paths);
-        return ppEnum != nint.Zero ? 0 : unchecked((int)0x80004005);
+        return ppEnum != nint.Zero ? ShellInterop.S_OK : ShellInterop.E_FAIL;
     }
 }
 
@@ -117,7 +117,7 @@ public sealed class SevenZipMenuItem : IExplorerCommand
     public int GetTitle(IShellItemArray? psiItemArray, out nint ppszName)
     {
         ppszName = Marshal.StringToCoTaskMemUni(_node.Text);
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int GetIcon(IShellItemArray? psiItemArray, out nint ppszIcon)
     {
@@ -125,45 +125,45 @@ public sealed class SevenZipMenuItem : IExplorerCommand
         if (directory is null)
         {
             ppszIcon = nint.Zero;
-            return unchecked((int)0x80004005);
+            return ShellInterop.E_FAIL;
         }
         ppszIcon = Marshal.StringToCoTaskMemUni(Path.Combine(directory, "7zFM.exe"));
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int GetToolTip(IShellItemArray? psiItemArray, out nint ppszInfotip)
     {
         ppszInfotip = nint.Zero;
-        return unchecked((int)0x80004001);
+        return ShellInterop.E_NOTIMPL;
     }
     public int GetCanonicalName(out Guid pguidCommandName)
     {
         pguidCommandName = Guid.Empty;
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int GetState(IShellItemArray? psiItemArray, int fOkToBeSlow, out int pCmdState)
     {
-        pCmdState = 0; // ECS_ENABLED
-        return 0;
+        pCmdState = ShellInterop.EcsEnabled;
+        return ShellInterop.S_OK;
     }
     public int Invoke(IShellItemArray? psiItemArray, nint pbc)
     {
         try
         {
             return SevenZipMenuBridge.Invoke(_paths, _node.Id)
-                ? 0
-                : unchecked((int)0x80004005);
+                ? ShellInterop.S_OK
+                : ShellInterop.E_FAIL;
         }
         catch (Exception ex)
         {
             System.Diagnostics.Trace.WriteLine("7zAIWin11RCM: Invoke 失败 - " + ex);
-            return unchecked((int)0x80004005);
+            return ShellInterop.E_FAIL;
         }
     }
 
     public int GetFlags(out int pFlags)
     {
-        pFlags = _node.HasChildren ? 1 : 0; // ECF_HASSUBCOMMANDS
-        return 0;
+        pFlags = _node.HasChildren ? ShellInterop.EcfHasSubCommands : ShellInterop.EcfDefault;
+        return ShellInterop.S_OK;
     }
     /// <summary>
     /// Leaf items return E_NOTIMPL and no enumerator.
@@ -173,7 +173,7 @@ public sealed class SevenZipMenuItem : IExplorerCommand
         ppEnum = _node.HasChildren
             ? MenuEnumerator.Create(_node.Children, _paths)
             : nint.Zero;
-        return ppEnum != nint.Zero ? 0 : unchecked((int)0x80004001);
+        return ppEnum != nint.Zero ? ShellInterop.S_OK : ShellInterop.E_NOTIMPL;
     }
 }
 
@@ -213,31 +213,31 @@ public sealed class MenuEnumerator : IEnumExplorerCommand
         {
             pUICommand = null;
             pCeltFetched = 0;
-            return 1; // S_FALSE
+            return ShellInterop.S_FALSE;
         }
         pUICommand = new SevenZipMenuItem(_nodes[_index], _paths);
         _index++;
         pCeltFetched = 1;
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int Skip(uint celt)
     {
         // Clamped to the end. With 3 nodes, index 2 and skip 5, the index becomes 3 and S_FALSE is
         // returned.
         _index = Math.Min(_index + (int)celt, _nodes.Count);
-        return _index >= _nodes.Count ? 1 : 0;
+        return _index >= _nodes.Count ? ShellInterop.S_FALSE : ShellInterop.S_OK;
     }
     public int Reset()
     {
         _index = 0;
-        return 0;
+        return ShellInterop.S_OK;
     }
     public int Clone(out nint ppenum)
     {
         // The clone shares the node list but moves its own index.
         var clone = new MenuEnumerator(_nodes, _paths) { _index = _index };
         ppenum = Marshal.GetComInterfaceForObject(clone, typeof(IEnumExplorerCommand));
-        return 0;
+        return ShellInterop.S_OK;
     }
 }
 
@@ -257,8 +257,7 @@ internal static class ShellPaths
             if (itemArray.GetItemAt(i, out var item) != 0 || item is null) continue;
             try
             {
-                // SIGDN_FILESYSPATH
-                if (item.GetDisplayName(0x80058000, out nint raw) != 0 || raw == nint.Zero)
+                if (item.GetDisplayName(ShellInterop.SigdnFileSysPath, out nint raw) != 0 || raw == nint.Zero)
                     continue;
                 try
                 {
