@@ -162,65 +162,65 @@ public interface IShellItemArray
 [Guid("A08CE4D0-FA25-44AB-B57C-C7B1C323E0B9")]
 [ComVisible(true)]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	public interface IExplorerCommand
-	{
-	    /// <summary>
-	    /// Each method returns its HRESULT as a plain int for the shell to read.
-	    /// </summary>
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetTitle(IShellItemArray psiItemArray, out nint ppszName);
+public interface IExplorerCommand
+{
+    /// <summary>
+    /// Each method returns its HRESULT as a plain int for the shell to read.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetTitle(IShellItemArray psiItemArray, out nint ppszName);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetIcon(IShellItemArray psiItemArray, out nint ppszIcon);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetIcon(IShellItemArray psiItemArray, out nint ppszIcon);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetToolTip(IShellItemArray psiItemArray, out nint ppszInfotip);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetToolTip(IShellItemArray psiItemArray, out nint ppszInfotip);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetCanonicalName(out Guid pguidCommandName);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetCanonicalName(out Guid pguidCommandName);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetState(IShellItemArray psiItemArray, int fOkToBeSlow, out int pCmdState);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetState(IShellItemArray psiItemArray, int fOkToBeSlow, out int pCmdState);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int Invoke(IShellItemArray psiItemArray, nint pbc);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int Invoke(IShellItemArray psiItemArray, nint pbc);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int GetFlags(out int pFlags);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int GetFlags(out int pFlags);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int EnumSubCommands(out nint ppEnum);
-	}
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int EnumSubCommands(out nint ppEnum);
+}
 
-	[Guid("A88826F8-186F-4987-AADE-EA0CEF8FBFE8")]
-	[ComImport]
-	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	public interface IEnumExplorerCommand
-	{
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int Next(uint celt, out IExplorerCommand pUICommand, out uint pCeltFetched);
+[Guid("A88826F8-186F-4987-AADE-EA0CEF8FBFE8")]
+[ComImport]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IEnumExplorerCommand
+{
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int Next(uint celt, out IExplorerCommand pUICommand, out uint pCeltFetched);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int Skip(uint celt);
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int Skip(uint celt);
 
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int Reset();
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int Reset();
 
-	    /// <summary>
-	    /// The clone comes back as a raw pointer, and the caller owns its reference.
-	    /// </summary>
-	    [return: MarshalAs(UnmanagedType.Error)]
-	    [PreserveSig]
-	    int Clone(out nint ppenum);
-	}
+    /// <summary>
+    /// The clone comes back as a raw pointer, and the caller owns its reference.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.Error)]
+    [PreserveSig]
+    int Clone(out nint ppenum);
+}
