@@ -32,7 +32,7 @@ public class LegacyMenuServiceTests : IDisposable
         LegacyMenuService.Install(sevenZip);
 
         Assert.True(LegacyMenuService.IsInstalled());
-        Assert.Equal(LegacyMenuService.HandlerDllPath, LegacyMenuService.GetRegisteredAppPath());
+        Assert.Equal(LegacyMenuService.HandlerDllPath, LegacyMenuService.GetRegisteredHandlerPath());
         using (var inproc = Registry.CurrentUser.OpenSubKey(ClsidKey + @"\InprocServer32"))
         {
             Assert.Equal("Both", inproc!.GetValue("ThreadingModel"));
@@ -52,7 +52,7 @@ public class LegacyMenuServiceTests : IDisposable
         LegacyMenuService.Uninstall();
 
         Assert.False(LegacyMenuService.IsInstalled());
-        Assert.Null(LegacyMenuService.GetRegisteredAppPath());
+        Assert.Null(LegacyMenuService.GetRegisteredHandlerPath());
         Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\Directory\Background\shell\7zAIWin11RCM"));
         using (var restored = Registry.ClassesRoot.OpenSubKey(@"*\shellex\ContextMenuHandlers\7-Zip"))
         {

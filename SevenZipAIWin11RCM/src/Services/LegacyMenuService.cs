@@ -57,7 +57,7 @@ public static class LegacyMenuService
     /// <summary>
     /// 读取壳扩展 CLSID 下 InprocServer32 登记的处理程序路径，供诊断界面判断路径是否一致。
     /// </summary>
-    public static string? GetRegisteredAppPath()
+    public static string? GetRegisteredHandlerPath()
     {
         try
         {

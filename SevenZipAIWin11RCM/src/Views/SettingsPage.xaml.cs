@@ -88,7 +88,7 @@ namespace SevenZipAIWin11RCM.Views
 
             // The comparison ignores case, so a registered path that differs only in letter case
             // does not trigger a re-registration.
-            if (string.Equals(LegacyMenuService.GetRegisteredAppPath(), LegacyMenuService.HandlerDllPath,
+            if (string.Equals(LegacyMenuService.GetRegisteredHandlerPath(), LegacyMenuService.HandlerDllPath,
                     StringComparison.OrdinalIgnoreCase))
             {
                 return;
